@@ -108,8 +108,6 @@ namespace NationalInstruments.Skyline.KeyValueDatabase
                 byte[] b = Encoding.UTF8.GetBytes(sb.ToString());
                 fs.Write(b, 0, b.Length);
             }
-
-            Environment.GetEnvironmentVariable("DEBUG");
         }
 
         private void AddService(ManagedServiceBase service)
