@@ -60,7 +60,7 @@ namespace NationalInstruments.Skyline.KeyValueDatabase
         /// <summary>
         /// TrySetConfiguration is used by ManagedServiceBase to construct a redis connection and verify that a connection
         /// is established.  The configuration is received as a collection of KeyValue objects, which follows the design of
-        /// the konfig file for most services.  Argument validation is minimal, but throws an error if the connection cannot
+        /// the config file for most services.  Argument validation is minimal, but throws an error if the connection cannot
         /// be made on first attempt.  When the configuration section is correctly parsed, it establishes all the necessary
         /// arguments to construct the connection factory.
         /// </summary>
